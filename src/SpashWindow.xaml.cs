@@ -1,4 +1,3 @@
-using BrivoTra.Models.Data;
 using BrivoTra.Services;
 using System;
 using System.IO;

@@ -1,4 +1,5 @@
-using BrivoTra.Classes.Zlib;
+using Ionic.Zlib;
+using Ionic.Crc;
 using BrivoTra.Classes.XMLObjects;
 using BrivoTra.Services;
 using System;

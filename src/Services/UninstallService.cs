@@ -1,5 +1,3 @@
-using BrivoTra.Entities;
-using BrivoTra.Windows;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
