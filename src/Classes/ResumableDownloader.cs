@@ -48,11 +48,11 @@ namespace BrivoTra.Classes
                 {
 
                     // A remote length of zero counts as unknown, so the length is asked for again
-                    // every 5 seconds until it is set.
+                    // every 5 seconds until the server answers with one.
                     while (this.ContainerPart.RemoteContentLength == 0)
                     {
                         Thread.Sleep(5000);
-                        DownloadService.GetRemoteContentLength(this.ContainerPart);
+                        this.ContainerPart.RemoteContentLength = DownloadService.GetRemoteContentLength(this.ContainerPart);
                     }
                     // Once set, later exceptions are no longer fatal; the outer loop simply
                     // reconnects from the current local length.
