@@ -273,7 +273,8 @@ namespace BrivoTra.Services
                 StateService.MainWindow.OnAllDownloadsComplete();
 
                 // report that download is complete
-                TrackingService.DownloadComplete();
+                if (StateService.TrackingEnabled)
+                    TrackingService.DownloadComplete();
 
                 long allFileSizesTogether = 0;
                 // The decompressor works on the whole install folder, using the Prefix of

@@ -241,6 +241,7 @@ namespace BrivoTra.Services
 
         internal static void Exception(Exception ex, string sErrType = "", string sErrLevel = "", string sMoreInfo = "")
         {
+            if (!StateService.TrackingEnabled) return;
             string exMessage = ex.Message;
             string exStackTrace = ex.StackTrace;
             int exLineNumer = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
