@@ -368,18 +368,16 @@ namespace BrivoTra.Services
                 {
                     StateService.ImageSliderInfo = new ControlInfos(
                         UtilService.ConvertToThickness(imageSlider.Attributes != null && imageSlider.Attributes["margin"] != null ? imageSlider.Attributes["margin"].Value : (defaultTopMargin - 30) + "," + (defaultSecondTopMargin - 20) + ",0,0"),
-                        int.Parse(imageSlider.Attributes != null && imageSlider.Attributes["width"] != null && IsNumeric(imageSlider.Attributes["width"].Value) ? imageSlider.Attributes["width"].Value : "213"),
-                        int.Parse(imageSlider.Attributes != null && imageSlider.Attributes["height"] != null && IsNumeric(imageSlider.Attributes["height"].Value) ? imageSlider.Attributes["height"].Value : "381"),
-                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["fontcolor"] != null ? pathSelectorInfo.Attributes["fontcolor"].Value : defaultBackground,
-                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["background"] != null ? pathSelectorInfo.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["opacity"] != null ? pathSelectorInfo.Attributes["opacity"].Value : defaultOpacity.ToString()),
+                        int.Parse(imageSlider.Attributes != null && imageSlider.Attributes["width"] != null && IsNumeric(imageSlider.Attributes["width"].Value) ? imageSlider.Attributes["width"].Value : "381"),
+                        int.Parse(imageSlider.Attributes != null && imageSlider.Attributes["height"] != null && IsNumeric(imageSlider.Attributes["height"].Value) ? imageSlider.Attributes["height"].Value : "213"),
+                        imageSlider.Attributes != null && imageSlider.Attributes["fontcolor"] != null ? imageSlider.Attributes["fontcolor"].Value : defaultBackground,
+                        imageSlider.Attributes != null && imageSlider.Attributes["background"] != null ? imageSlider.Attributes["background"].Value : defaultFontColor,
+                        float.Parse(imageSlider.Attributes != null && imageSlider.Attributes["opacity"] != null ? imageSlider.Attributes["opacity"].Value : defaultOpacity.ToString()),
                         true
                     );
                 }
                 else
                 {
-                    // Width and height are passed here as 381 and 213, which is the reverse of the
-                    // 213 and 381 used as attribute fallbacks above.
                     StateService.ImageSliderInfo = new ControlInfos(new Thickness(defaultTopMargin - 30, defaultSecondTopMargin - 20, 0, 0), 381, 213, "White", "Transparent", 0, true);
                     StateService.ImageSliderInfo.BackColor = defaultFontColor;
                     StateService.ImageSliderInfo.BackOpacity = defaultOpacity;
@@ -469,15 +467,13 @@ namespace BrivoTra.Services
                 var progressGridInfo = doc.SelectSingleNode("BrivoTra/ProgressGridInfo");
                 if (progressGridInfo != null)
                 {
-                    // This block also takes its colours from the PathSelectorInfo element, so that
-                    // element must be present, but here the opacity fallback is 0.
                     StateService.ProgressGridInfo = new ControlInfos(
                         UtilService.ConvertToThickness(progressGridInfo.Attributes != null && progressGridInfo.Attributes["margin"] != null ? progressGridInfo.Attributes["margin"].Value : "0,0,0,0"),
                         int.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["width"] != null && IsNumeric(progressGridInfo.Attributes["width"].Value) ? progressGridInfo.Attributes["width"].Value : "0"),
                         int.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["height"] != null && IsNumeric(progressGridInfo.Attributes["height"].Value) ? progressGridInfo.Attributes["height"].Value : "0"),
-                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["fontcolor"] != null ? pathSelectorInfo.Attributes["fontcolor"].Value : "White",
-                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["background"] != null ? pathSelectorInfo.Attributes["background"].Value : "Transparent",
-                        float.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["opacity"] != null ? pathSelectorInfo.Attributes["opacity"].Value : "0"),
+                        progressGridInfo.Attributes != null && progressGridInfo.Attributes["fontcolor"] != null ? progressGridInfo.Attributes["fontcolor"].Value : defaultBackground,
+                        progressGridInfo.Attributes != null && progressGridInfo.Attributes["background"] != null ? progressGridInfo.Attributes["background"].Value : defaultFontColor,
+                        float.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["opacity"] != null ? progressGridInfo.Attributes["opacity"].Value : defaultOpacity.ToString()),
                         true
                     );
                 }
@@ -623,20 +619,15 @@ namespace BrivoTra.Services
         }
 
         /// <summary>
-        /// The custom pass replaces at most one key. It stops at the first key found anywhere in
-        /// the text, even as plain text outside a {custom:...} token, and further {custom:...}
-        /// tokens are left as they are. SrcText must be non-null.
+        /// Every {custom:key} token of a tracking custom value is replaced by its value. SrcText
+        /// must be non-null.
         /// </summary>
         public static string ReplaceCustomValues(string SrcText)
         {
             string Result = SrcText;
             foreach (KeyValuePair<string, string> kvPair in StateService.TrackingCustomValues)
             {
-                if (SrcText.Contains(kvPair.Key))
-                {
-                    Result = SrcText.Replace("{custom:" + kvPair.Key + "}", kvPair.Value);
-                    break;
-                }
+                Result = Result.Replace("{custom:" + kvPair.Key + "}", kvPair.Value);
             }
 
             // The hardware and id placeholders are computed on every call, even when the text
