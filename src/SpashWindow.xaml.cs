@@ -111,16 +111,16 @@ namespace BrivoTra
             int counter = 0;
             int RetryTime = 10;
 
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-
-            req.Method = "GET";
-            req.Proxy = null;
-            req.Timeout = 10000;
             // Up to 10 attempts, each with a 10 second timeout and no pause between them.
             for (counter = 0; counter < RetryTime; counter++)
             {
                 try
                 {
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+
+                    req.Method = "GET";
+                    req.Proxy = null;
+                    req.Timeout = 10000;
                     if (String.IsNullOrEmpty(StateService.CDNNodeIP))
                     {
                         // Fires when the connection is opened and records the address actually
