@@ -262,7 +262,6 @@ namespace BrivoTra.Services
 
             Completed.Add(Part.Filename);
             CompletedParts++;
-            IsDownloading = false;
 
             if (CurrentDownloadThreads != -1)
                 CurrentDownloadThreads--;
@@ -270,6 +269,7 @@ namespace BrivoTra.Services
             // if all done -> NEXT!
             if (CompletedParts == ResourceService.ClientContainerParts.Count)
             {
+                IsDownloading = false;
                 StateService.MainWindow.OnAllDownloadsComplete();
 
                 // report that download is complete
