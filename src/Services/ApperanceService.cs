@@ -357,6 +357,9 @@ namespace BrivoTra.Services
             _setAbortButtonApperance(mainWindow);
             _setNextButtonApperance(mainWindow);
             _setPauseButtonApperance(mainWindow);
+            _setResumeButtonApperance(mainWindow);
+            _setPausePromtApperance(mainWindow);
+            _setBrandingAndVersionApperance(mainWindow);
             _setLinkMenuApperance(mainWindow);
         }
 
