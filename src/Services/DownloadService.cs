@@ -277,9 +277,10 @@ namespace BrivoTra.Services
                     TrackingService.DownloadComplete();
 
                 long allFileSizesTogether = 0;
-                // The decompressor works on the whole install folder, using the Prefix of
-                // whichever part finished last.
-                DotNetZip_UnzipDirectory decompressor = new DotNetZip_UnzipDirectory(StateService.LocalInstallPath + System.IO.Path.DirectorySeparatorChar, Part.Prefix);
+                // The decompressor works on the whole install folder and loads the archive of the
+                // first ".ga" part, since a plain file that finished last has none.
+                XO_ContainerPart archivePart = ResourceService.ClientContainerParts.Find(p => p.Filename.Contains(".ga")) ?? Part;
+                DotNetZip_UnzipDirectory decompressor = new DotNetZip_UnzipDirectory(StateService.LocalInstallPath + System.IO.Path.DirectorySeparatorChar, archivePart.Prefix);
                 numFiles = decompressor.GetFilesNumInClient();
 
                 AllFilesTogether = numFiles;
