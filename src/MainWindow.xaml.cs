@@ -172,7 +172,7 @@ namespace BrivoTra
         }
 
         /// <summary>
-        /// Resume downloads on the calling thread, so it gets a new one.
+        /// DownloadService.Resume downloads on the calling thread, so it gets a new one.
         /// </summary>
         private void ResumeButton_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -213,6 +213,9 @@ namespace BrivoTra
             Quit();
         }
 
+        /// <summary>
+        /// Shows the overall percent, the speed and the time left.
+        /// </summary>
         public void OnDownloadProgress(int percent, TimeSpan left, double speedMiBs)
         {
             this.Dispatcher.BeginInvoke(new MethodInvoker(() =>
@@ -221,6 +224,9 @@ namespace BrivoTra
                 }));
         }
 
+        /// <summary>
+        /// Swaps the download bar for the extraction bar.
+        /// </summary>
         public void OnAllDownloadsComplete()
         {
             this.Dispatcher.BeginInvoke(new MethodInvoker(() =>
@@ -231,11 +237,17 @@ namespace BrivoTra
                 }));
         }
 
+        /// <summary>
+        /// Shows the extraction bar at 0 %.
+        /// </summary>
         public void OnFileExtractStart(int files)
         {
             OnFileExtracted("", 0);
         }
 
+        /// <summary>
+        /// Shows the percent of the files extracted and the name of the last one.
+        /// </summary>
         public void OnFileExtracted(string file, int percent)
         {
             this.Dispatcher.BeginInvoke(new MethodInvoker(() =>
@@ -260,6 +272,9 @@ namespace BrivoTra
             ShowCustomError(ResourceService.GeneralDownloadError(), false);
         }
 
+        /// <summary>
+        /// Shows the message, then quits when close is set.
+        /// </summary>
         public void ShowCustomError(string message, bool close)
         {
             this.Dispatcher.BeginInvoke(new MethodInvoker(() =>

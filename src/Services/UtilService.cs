@@ -29,7 +29,7 @@ namespace BrivoTra.Services
         }
 
         /// <summary>
-        /// The bytes still to download plus the size of the installed client.
+        /// The bytes of the parts to download plus the size of the installed client.
         /// </summary>
         internal static ulong CalculateNeededSpace()
         {
