@@ -23,7 +23,6 @@ namespace BrivoTra
     {
         public static string DownloderVersion = typeof(MainWindow).Assembly.GetName().Version.ToString();
 
-        private DispatcherTimer SliderTimer;
         private int SlideIndex = 0;
         private bool Quitting = false;
 
@@ -147,13 +146,13 @@ namespace BrivoTra
 
             ImageSlider_Container.Visibility = Visibility.Visible;
             SliderImage.Source = ResourceService.LoadImage(ResourceService.GetSlide(0).URL);
-            SliderTimer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(5) };
-            SliderTimer.Tick += (o, e) =>
+            DispatcherTimer sliderTimer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(5) };
+            sliderTimer.Tick += (o, e) =>
                 {
                     SlideIndex = (SlideIndex + 1) % ResourceService.GetSliderList().Count;
                     SliderImage.Source = ResourceService.LoadImage(ResourceService.GetSlide(SlideIndex).URL);
                 };
-            SliderTimer.Start();
+            sliderTimer.Start();
         }
 
         private void SliderImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
