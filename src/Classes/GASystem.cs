@@ -61,50 +61,60 @@ namespace BrivoTra.Classes
             // Open index file (part 0)
             FileStream fs = new FileStream(Path.Combine(BasePath, fname), FileMode.Open);
             BinaryReader br = new BinaryReader(fs);
-            _magic = br.ReadInt32();
-            _version = br.ReadInt32();
-            if (_magic != _folderMagic)
-                throw new Exception("Index-File " + fname + " is corrupt");
-            if (_version != _folderVersion)
-                throw new Exception("Index-File " + fname + " have unsupported version " + _version.ToString());
-            int unkwnw1 = br.ReadInt32();
-            int res00 = br.ReadInt32();
-            char[] unkwnw3 = new char[139];
-            unkwnw3 = br.ReadChars(139);
-            int unkwnw4 = br.ReadInt32();
-            int count = br.ReadInt32();
-            _filecount = count;
-            if (fs.Length < 18)
-                throw new Exception("File List File is EOF#1");
-            // The compressed entry list starts at this fixed offset, whatever the header reads
-            // above consumed.
-            fs.Position = 0xAB; //position of compressed file data in file list file
-            ZlibStream zip = new ZlibStream(fs, CompressionMode.Decompress);
-            for (int i = 1; i <= count; i++)
+            // The index file is closed whether or not it reads.
+            try
             {
-                // Each entry record is 296 bytes of the decompressed stream. The 360-byte buffer
-                // must be at least Marshal.SizeOf(FileEntry), or ByteArrayToStruct throws.
-                byte[] temp = new byte[0x168];
-                int cnt = 0;
-                do
+                _magic = br.ReadInt32();
+                _version = br.ReadInt32();
+                if (_magic != _folderMagic)
+                    throw new Exception("Index-File " + fname + " is corrupt");
+                if (_version != _folderVersion)
+                    throw new Exception("Index-File " + fname + " have unsupported version " + _version.ToString());
+                int unkwnw1 = br.ReadInt32();
+                int res00 = br.ReadInt32();
+                char[] unkwnw3 = new char[139];
+                unkwnw3 = br.ReadChars(139);
+                int unkwnw4 = br.ReadInt32();
+                int count = br.ReadInt32();
+                _filecount = count;
+                if (fs.Length < 18)
+                    throw new Exception("File List File is EOF#1");
+                // The compressed entry list starts at this fixed offset, whatever the header reads
+                // above consumed.
+                fs.Position = 0xAB; //position of compressed file data in file list file
+                ZlibStream zip = new ZlibStream(fs, CompressionMode.Decompress);
+                for (int i = 1; i <= count; i++)
                 {
-                    // A zlib read can return fewer bytes than asked, so reading repeats until one
-                    // whole record is in.
-                    cnt += zip.Read(temp, cnt, 296 - cnt);
-                } while (cnt < 296);
-                FileEntry fe = (FileEntry)ByteArrayToStruct(temp, 0, typeof(FileEntry));
-                // The last path segment is the file name; earlier segments become folders, created
-                // on first use.
-                String[] path = fe.filePath.Split('\\');
-                GAFolder cur = _root;
-                for (int j = 0; j < path.Length - 1; j++)
-                    cur = cur.CreateFolder(path[j]);
+                    // Each entry record is 296 bytes of the decompressed stream. The 360-byte buffer
+                    // must be at least Marshal.SizeOf(FileEntry), or ByteArrayToStruct throws.
+                    byte[] temp = new byte[0x168];
+                    int cnt = 0;
+                    do
+                    {
+                        // A zlib read can return fewer bytes than asked, so reading repeats until one
+                        // whole record is in. A stream that ends first is refused.
+                        int read = zip.Read(temp, cnt, 296 - cnt);
+                        if (read == 0)
+                            throw new Exception("File List File is EOF#2");
+                        cnt += read;
+                    } while (cnt < 296);
+                    FileEntry fe = (FileEntry)ByteArrayToStruct(temp, 0, typeof(FileEntry));
+                    // The last path segment is the file name; earlier segments become folders, created
+                    // on first use.
+                    String[] path = fe.filePath.Split('\\');
+                    GAFolder cur = _root;
+                    for (int j = 0; j < path.Length - 1; j++)
+                        cur = cur.CreateFolder(path[j]);
 
-                realFilesSizes += fe.realsize;
-                cur.AddFile(new GAFile(fe));
+                    realFilesSizes += fe.realsize;
+                    cur.AddFile(new GAFile(fe));
+                }
             }
-            br.Close();
-            fs.Close();
+            finally
+            {
+                br.Close();
+                fs.Close();
+            }
         }
                 
         public void ExtractArchive(XO_ContainerBox part)
@@ -135,7 +145,12 @@ namespace BrivoTra.Classes
 
                                 File.Move(oldloc, newloc);
                             }
-                            catch (Exception) { return; /* Just skip this one for now */ }
+                            catch (Exception e)
+                            {
+                                // The move is skipped and the box still completes.
+                                Tracking.writeErrorLog(e.Message);
+                                TrackingService.Exception(e, "moveFile", "medium", oldloc);
+                            }
                         }
 
                         if (this.OnExtractedComplete != null)
@@ -179,7 +194,14 @@ namespace BrivoTra.Classes
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                // The box can't complete, so the download is reported as damaged and the
+                // downloader quits.
+                Tracking.writeErrorLog(e.Message);
+                TrackingService.Exception(e, "extractArchive", "critical", part._Prefix);
+                DownloadService.ShowCustomError(ResourceService.GetString("CorruptDownload"));
+            }
         }
 
         // Extraction
@@ -296,15 +318,23 @@ namespace BrivoTra.Classes
                     fs.Flush();
                 }
             }
-            catch(IOException e)
+            catch(Exception e)
             {
-                // Only IOException is caught here; other exceptions reach the catch in
+                // A partly written file is removed, so that a later run extracts it again.
+                if (fs != null)
+                {
+                    fs.Close();
+                    File.Delete(fs.Name);
+                }
+                // Only an IOException is handled here; other exceptions reach the catch in
                 // ExtractArchive.
+                if (!(e is IOException))
+                    throw;
                 if (ErrorList.ContainsKey(partname) == false)
                 {
                     if (StateService.TrackingEnabled == true && e != null)
                     {
-                        TrackingService.ExtractError(e, partname, file.Name);
+                        TrackingService.ExtractError((IOException)e, partname, file.Name);
                     }
                     this.ErrorList.Add(partname, true);
                 }
@@ -323,7 +353,10 @@ namespace BrivoTra.Classes
             int i = 0;
             do
             {
-                i += stream.Read(buffer, i, count - i);
+                int read = stream.Read(buffer, i, count - i);
+                if (read == 0)
+                    throw new EndOfStreamException();
+                i += read;
             } while (i < count);
         }
 
@@ -387,6 +420,8 @@ namespace BrivoTra.Classes
                 if (toread < bsize)
                     bsize = toread;
                 int read = from.Read(buffer, 0, bsize);
+                if (read == 0)
+                    throw new EndOfStreamException();
                 toread -= read;
                 to.Write(buffer, 0, read);
                 to.Flush();

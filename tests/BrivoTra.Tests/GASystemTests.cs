@@ -1,7 +1,10 @@
 using BrivoTra.Classes;
 using Ionic.Zlib;
 using System;
+using System.IO;
+using System.Runtime.Serialization;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BrivoTra.Tests
@@ -23,6 +26,31 @@ namespace BrivoTra.Tests
             Assert.Equal(real, output);
 
             Assert.Throws<Exception>(() => GASystem.DecompressInflate(compressed, compressed.Length - 6, real.Length, new byte[real.Length]));
+        }
+
+        /// <summary>
+        /// A data part that ends before an entry does is refused at once, instead of being read
+        /// for ever. The constructor needs WPF, so the test reads through an uninitialized object.
+        /// </summary>
+        [Fact]
+        public void ReadExact_RefusesDataThatEndsEarly()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[] { 0x36, 0x31 });
+            GASystem gas = (GASystem)FormatterServices.GetUninitializedObject(typeof(GASystem));
+            FileStream stream = File.OpenRead(path);
+            byte[] magic = new byte[4];
+            try
+            {
+                Task read = Task.Run(() => gas.ReadExact(ref stream, ref magic, 4));
+                AggregateException error = Assert.Throws<AggregateException>(() => read.Wait(10000));
+                Assert.IsType<EndOfStreamException>(error.InnerException);
+            }
+            finally
+            {
+                stream.Close();
+                File.Delete(path);
+            }
         }
     }
 }
