@@ -12,8 +12,8 @@ namespace BrivoTra.Classes
 {
     /// <summary>
     /// Downloads one container part to its local path and resumes from the bytes already on disk.
-    /// The outer loop repeats until the part is complete, or until an error occurs before the first
-    /// connection.
+    /// The outer loop repeats until the part is complete, until it is paused, or until an error
+    /// occurs before the first connection.
     /// </summary>
     public class ResumableDownloader
     {
@@ -40,7 +40,7 @@ namespace BrivoTra.Classes
 
         private void _Start()
         {
-            while (this.Unfinished)
+            while (this.Unfinished && this.Active)
             {
                 FileStream fileStream = null;
                 HttpWebResponse webResponse = null;
@@ -80,10 +80,20 @@ namespace BrivoTra.Classes
                     HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest.Create(this.ContainerPart.RemotePath);
                     httpWebRequest.Proxy = null;
                     // Ask only for the bytes after those already stored locally.
-                    httpWebRequest.AddRange((int)this.ContainerPart.LocalContentLength);
+                    httpWebRequest.AddRange(this.ContainerPart.LocalContentLength);
                     httpWebRequest.Timeout = 10000;
                     httpWebRequest.ReadWriteTimeout = 10000;
                     webResponse = httpWebRequest.GetResponse() as HttpWebResponse;
+                    // A server that ignores the range sends the whole file, which then replaces
+                    // the local bytes.
+                    if (webResponse.StatusCode == HttpStatusCode.OK && this.ContainerPart.LocalContentLength > 0)
+                    {
+                        StateService.DownloadedBytes -= this.ContainerPart.LocalContentLength;
+                        StateService.AlreadyDownloadedBytes -= this.ContainerPart.LocalContentLength;
+                        fileStream.Close();
+                        fileStream = new FileStream(this.ContainerPart.LocalPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+                        this.ContainerPart.LocalContentLength = 0;
+                    }
                     Stream responseStream = webResponse.GetResponseStream();
                     // Bytes still expected from this response; decremented per read and used for
                     // the time estimate.
@@ -123,6 +133,11 @@ namespace BrivoTra.Classes
                                 this.OnProgress(this.ContainerPart, readen, UtilService.CalculatePercent(this.ContainerPart.LocalContentLength, this.ContainerPart.RemoteContentLength), estimated, downloadSpeed);
                             }
                         }
+                        else
+                        {
+                            // The server closed the connection before the part was complete.
+                            throw new EndOfStreamException();
+                        }
                     }
                     webResponse.Close();
                     fileStream.Flush();
@@ -130,8 +145,12 @@ namespace BrivoTra.Classes
 
                     if (this.ContainerPart.LocalContentLength == this.ContainerPart.RemoteContentLength)
                     {
-                        if (this.Active) this._Complete();
-                        this.Unfinished = false;
+                        // A part paused on its last bytes completes when it is resumed.
+                        if (this.Active)
+                        {
+                            this._Complete();
+                            this.Unfinished = false;
+                        }
                     }
                 }
                 catch (Exception e)
@@ -153,6 +172,14 @@ namespace BrivoTra.Classes
                         {
                             this.OnError(ResourceService.GetString("FailedToConnect"), true, e, ContainerPart);
                         }
+                    }
+                    else if (this.Active && !(e is ThreadAbortException))
+                    {
+                        // A later failure is retried after 5 seconds, as the remote length is. A
+                        // pause, or the abort that follows a completed part, ends the loop instead.
+                        Tracking.writeErrorLog(e.Message);
+                        TrackingService.Exception(e, "cdnConnectFail", "medium", this.ContainerPart.RemotePath);
+                        Thread.Sleep(5000);
                     }
                 }
             }
