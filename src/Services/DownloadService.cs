@@ -7,6 +7,7 @@ using BrivoTra.Classes;
 using BrivoTra.Classes.DXCache;
 using BrivoTra.Classes.XMLObjects;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace BrivoTra.Services
 {
@@ -76,8 +77,10 @@ namespace BrivoTra.Services
         }
 
         /// <summary>
-        /// Start the download process
+        /// Start the download process. Synchronized with Downloader_OnComplete, so a part that
+        /// completes meanwhile waits until every slot has taken its part.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal static void Start()
         {
             DownloadStarted = DateTime.Now;
@@ -249,9 +252,11 @@ namespace BrivoTra.Services
         }
 
         /// <summary>
-        /// Called on conentComplete
+        /// Called on conentComplete. The download threads call it one at a time, so no count is
+        /// lost and no queued part is taken twice.
         /// </summary>
         /// <param name="Part"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void Downloader_OnComplete(XO_ContainerPart Part)
         {
             // Keying on the filename turns repeated completions into no-ops, whether from the
@@ -280,7 +285,19 @@ namespace BrivoTra.Services
                 // The decompressor works on the whole install folder and loads the archive of the
                 // first ".ga" part, since a plain file that finished last has none.
                 XO_ContainerPart archivePart = ResourceService.ClientContainerParts.Find(p => p.Filename.Contains(".ga")) ?? Part;
-                DotNetZip_UnzipDirectory decompressor = new DotNetZip_UnzipDirectory(StateService.LocalInstallPath + System.IO.Path.DirectorySeparatorChar, archivePart.Prefix);
+                DotNetZip_UnzipDirectory decompressor;
+                try
+                {
+                    decompressor = new DotNetZip_UnzipDirectory(StateService.LocalInstallPath + System.IO.Path.DirectorySeparatorChar, archivePart.Prefix);
+                }
+                catch (Exception e)
+                {
+                    // A damaged index can't be extracted, so the downloader reports it and quits.
+                    Tracking.writeErrorLog(e.Message);
+                    TrackingService.Exception(e, "readIndex", "critical", archivePart.Prefix);
+                    ShowCustomError(ResourceService.GetString("CorruptDownload"));
+                    return;
+                }
                 numFiles = decompressor.GetFilesNumInClient();
 
                 AllFilesTogether = numFiles;
@@ -293,8 +310,9 @@ namespace BrivoTra.Services
                 decompressor.OnExtractedComplete += new DotNetZip_UnzipDirectory.ExtractedComplete(Gas_OnExtractedComplete);
                 decompressor.StartDecompression();
             }
-            else
+            else if (CurrentDownloadThreads != -1)
             {
+                // Parts found complete during Start's scan leave the queue to Start's slots.
                 NextDownloadThread();
             }
 
@@ -329,6 +347,7 @@ namespace BrivoTra.Services
         /// <param name="Part"></param>
         /// <param name="Downloaded"></param>
         /// <param name="Percent"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         static void Downloader_OnProgress(XO_ContainerPart Part, long Downloaded, int Percent, TimeSpan Timespan, double Speed)
         {
             // increase downloaded value
@@ -367,8 +386,8 @@ namespace BrivoTra.Services
                 if (oPart.Downloader != null)
                     oPart.Downloader.Pause();
 
-                // Pausing aborts each part's thread. Resume later calls Download on the existing
-                // downloader from the calling thread.
+                // Pausing aborts each part's thread. Resume later starts the existing downloader
+                // on a new thread.
                 try { oPart.DownloadThread.Abort(); }
                 catch { }
             }
@@ -381,8 +400,11 @@ namespace BrivoTra.Services
         {
             foreach (XO_ContainerPart oPart in ResourceService.ClientContainerParts)
             {
-                if (oPart.Downloader != null)
-                    oPart.Downloader.Download();
+                if (oPart.Downloader != null && !Completed.Contains(oPart.Filename))
+                {
+                    oPart.DownloadThread = new Thread(oPart.Downloader.Download);
+                    oPart.DownloadThread.Start();
+                }
             }
         }
 
