@@ -109,7 +109,7 @@ namespace BrivoTra.Services
                 mainWindow.CreateStartMenuIcon.IsChecked = StateService.CreateStartMenuShortcut;
 
                 mainWindow.Text_LaunchGameAfterInstall.Foreground = (System.Windows.Media.Brush)brushConverter.ConvertFromString(StateService.GameSetupGridInfo.FontColor);
-                mainWindow.LaunchGameAfterInstall.IsChecked = StateService.CreateStartMenuShortcut;
+                mainWindow.LaunchGameAfterInstall.IsChecked = StateService.LaunchGameAfterInstall;
             }
         }
 
