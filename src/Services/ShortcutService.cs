@@ -14,7 +14,7 @@ namespace BrivoTra.Services
                 {
                     return;
                 }
-                if (File.Exists(StateService.CreateShortcutName + ".lnk")) return;
+                if (File.Exists(System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\" + StateService.CreateShortcutName + ".lnk")) return;
                 var _targetPath = StateService.LocalInstallPath.TrimEnd('\\') + "\\" + StateService.CreateShortcutTarget;
                 CreateShortCutWindowsAPI(StateService.CreateShortcutName, _targetPath);
             }
@@ -35,7 +35,7 @@ namespace BrivoTra.Services
                 {
                     return;
                 }
-                if (File.Exists(StateService.CreateShortcutName + ".lnk")) return;
+                if (File.Exists(Path.Combine(UtilService.GetStartMenuSubFolder(), StateService.CreateShortcutName + ".lnk"))) return;
                 var _targetPath = StateService.LocalInstallPath.TrimEnd('\\') + "\\" + StateService.CreateShortcutTarget;
                 Directory.CreateDirectory(UtilService.GetStartMenuSubFolder());
                 CreateShortCutWindowsAPI(StateService.CreateShortcutName, _targetPath, "", "StartMenu");
@@ -62,7 +62,7 @@ namespace BrivoTra.Services
                 {
                     uninstallShortcutName = StateService.GameName + " " + uninstallShortcutName;
                 }
-                if (File.Exists(uninstallShortcutName + ".lnk")) return;
+                if (File.Exists(Path.Combine(UtilService.GetStartMenuSubFolder(), uninstallShortcutName + ".lnk"))) return;
                 var _targetPath = StateService.LocalInstallPath.TrimEnd('\\') + "\\" + StateService.CreateUninstallShortcutTarget;
                 Directory.CreateDirectory(UtilService.GetStartMenuSubFolder());
                 CreateShortCutWindowsAPI(uninstallShortcutName, _targetPath, "", "StartMenu");
