@@ -25,7 +25,12 @@ namespace BrivoTra.Services
             // The path is cached after the first non-null read, so later registry changes are not
             // seen in this process.
             if (InstallPath == null)
-                InstallPath = (string)GetRootKey(UninstallRootKey).GetValue("LocalInstallPath");
+            {
+                using (Microsoft.Win32.RegistryKey kRoot = GetRootKey(UninstallRootKey))
+                {
+                    InstallPath = (string)kRoot.GetValue("LocalInstallPath");
+                }
+            }
 
             return InstallPath;
         }
@@ -85,11 +90,15 @@ namespace BrivoTra.Services
                 // With throwOnMissingSubKey set to true, a missing game key or a missing root key
                 // lands in the catch and is logged as low severity.
                 kRoot.DeleteSubKey(StateService.GameKey, true);
-                kRoot.Close();
             }
             catch (Exception ex)
             {
                 TrackingService.Exception(ex, "deleteRegKey", "low", "");
+            }
+            finally
+            {
+                if (kRoot != null)
+                    kRoot.Close();
             }
         }
 
