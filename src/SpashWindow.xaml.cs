@@ -153,6 +153,7 @@ namespace BrivoTra
                         if (resp != null)
                         {
                             var status = resp.StatusCode;
+                            resp.Close();
                         }
                     }
 

@@ -270,6 +270,7 @@ namespace BrivoTra.Services
                 webclient.DownloadStringCompleted += (o, e) =>
                 {
                     SendComplete(e, call);
+                    webclient.Dispose();
                 };
 
                 webclient.DownloadStringAsync(new Uri(StateService.TrackingURL + "?" + call.GetQuerystring()));
@@ -279,6 +280,7 @@ namespace BrivoTra.Services
                 webclient.UploadStringCompleted += (o, e) =>
                 {
                     SendComplete(e, call);
+                    webclient.Dispose();
                 };
                 webclient.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 webclient.UploadStringAsync(new Uri(StateService.TrackingURL), call.GetQuerystring());
