@@ -61,11 +61,11 @@ namespace BrivoTra.Classes
             this.CustomValues.Add(name, value.ToString());
         }
         /// <summary>
-        /// Formatted with the current culture, so 1.5 may be sent as "1,5".
+        /// Formatted with the invariant culture, so 1.5 is sent as "1.5" on every system.
         /// </summary>
         public void AddCustomValue(string name, double value)
         {
-            this.CustomValues.Add(name, value.ToString());
+            this.CustomValues.Add(name, value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static TrackingCall CreateFromLog(string log)

@@ -312,16 +312,15 @@ namespace BrivoTra.Services
                 var pathSelectorInfo = doc.SelectSingleNode("BrivoTra/PathSelectorInfo");
                 if (pathSelectorInfo != null)
                 {
-                    // The opacity attributes here are parsed with the current culture, unlike
-                    // ProgressBarWidthPerPercent. showWhereText reads Attributes without a null
-                    // check.
+                    // The opacity attributes are parsed with the invariant culture, so "0.5" reads
+                    // the same everywhere. showWhereText reads Attributes without a null check.
                     StateService.PathSelectorInfo = new ControlInfos(
                         UtilService.ConvertToThickness(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["margin"] != null ? pathSelectorInfo.Attributes["margin"].Value : defaultTopMargin + "," + defaultSecondTopMargin + ",0,0"),
                         int.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["width"] != null && IsNumeric(pathSelectorInfo.Attributes["width"].Value) ? pathSelectorInfo.Attributes["width"].Value : defaultWidth.ToString()),
                         int.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["height"] != null && IsNumeric(pathSelectorInfo.Attributes["height"].Value) ? pathSelectorInfo.Attributes["height"].Value : "100"),
                         pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["fontcolor"] != null ? pathSelectorInfo.Attributes["fontcolor"].Value : defaultBackground,
                         pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["background"] != null ? pathSelectorInfo.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["opacity"] != null ? pathSelectorInfo.Attributes["opacity"].Value : defaultOpacity.ToString()),
+                        float.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["opacity"] != null ? pathSelectorInfo.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         bool.Parse(pathSelectorInfo.Attributes["showWhereText"] != null ? pathSelectorInfo.Attributes["showWhereText"].Value : "true")
                     );
                 }
@@ -348,7 +347,7 @@ namespace BrivoTra.Services
                         int.Parse(systemInformation.Attributes != null && systemInformation.Attributes["height"] != null && IsNumeric(systemInformation.Attributes["height"].Value) ? systemInformation.Attributes["height"].Value : "75"),
                         systemInformation.Attributes != null && systemInformation.Attributes["fontcolor"] != null ? systemInformation.Attributes["fontcolor"].Value : defaultBackground,
                         systemInformation.Attributes != null && systemInformation.Attributes["background"] != null ? systemInformation.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(systemInformation.Attributes != null && systemInformation.Attributes["opacity"] != null ? systemInformation.Attributes["opacity"].Value : defaultOpacity.ToString()),
+                        float.Parse(systemInformation.Attributes != null && systemInformation.Attributes["opacity"] != null ? systemInformation.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         bool.Parse(systemInformation.Attributes["showWhereText"] != null ? systemInformation.Attributes["showWhereText"].Value : "false")
                     );
                 }
@@ -372,7 +371,7 @@ namespace BrivoTra.Services
                         int.Parse(imageSlider.Attributes != null && imageSlider.Attributes["height"] != null && IsNumeric(imageSlider.Attributes["height"].Value) ? imageSlider.Attributes["height"].Value : "213"),
                         imageSlider.Attributes != null && imageSlider.Attributes["fontcolor"] != null ? imageSlider.Attributes["fontcolor"].Value : defaultBackground,
                         imageSlider.Attributes != null && imageSlider.Attributes["background"] != null ? imageSlider.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(imageSlider.Attributes != null && imageSlider.Attributes["opacity"] != null ? imageSlider.Attributes["opacity"].Value : defaultOpacity.ToString()),
+                        float.Parse(imageSlider.Attributes != null && imageSlider.Attributes["opacity"] != null ? imageSlider.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         true
                     );
                 }
@@ -397,7 +396,7 @@ namespace BrivoTra.Services
                         int.Parse(generalSetup.Attributes != null && generalSetup.Attributes["height"] != null && IsNumeric(generalSetup.Attributes["height"].Value) ? generalSetup.Attributes["height"].Value : "100" + ""),
                         generalSetup.Attributes != null && generalSetup.Attributes["fontcolor"] != null ? generalSetup.Attributes["fontcolor"].Value : defaultBackground,
                         generalSetup.Attributes != null && generalSetup.Attributes["background"] != null ? generalSetup.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(generalSetup.Attributes != null && generalSetup.Attributes["opacity"] != null ? generalSetup.Attributes["opacity"].Value : defaultOpacity + ""),
+                        float.Parse(generalSetup.Attributes != null && generalSetup.Attributes["opacity"] != null ? generalSetup.Attributes["opacity"].Value : defaultOpacity + "", CultureInfo.InvariantCulture),
                         true
                     );
                 }
@@ -421,7 +420,7 @@ namespace BrivoTra.Services
                         int.Parse(brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["height"] != null && IsNumeric(brandingAndVersion.Attributes["height"].Value) ? brandingAndVersion.Attributes["height"].Value : "0"),
                         brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["fontcolor"] != null ? brandingAndVersion.Attributes["fontcolor"].Value : defaultBackground,
                         brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["background"] != null ? brandingAndVersion.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["opacity"] != null ? brandingAndVersion.Attributes["opacity"].Value : defaultOpacity.ToString()),
+                        float.Parse(brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["opacity"] != null ? brandingAndVersion.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         true
                     );
                 }
@@ -473,7 +472,7 @@ namespace BrivoTra.Services
                         int.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["height"] != null && IsNumeric(progressGridInfo.Attributes["height"].Value) ? progressGridInfo.Attributes["height"].Value : "0"),
                         progressGridInfo.Attributes != null && progressGridInfo.Attributes["fontcolor"] != null ? progressGridInfo.Attributes["fontcolor"].Value : defaultBackground,
                         progressGridInfo.Attributes != null && progressGridInfo.Attributes["background"] != null ? progressGridInfo.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["opacity"] != null ? progressGridInfo.Attributes["opacity"].Value : defaultOpacity.ToString()),
+                        float.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["opacity"] != null ? progressGridInfo.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         true
                     );
                 }
@@ -603,9 +602,9 @@ namespace BrivoTra.Services
                     StateService.CreateUninstallShortcutName = doc.SelectNodes("BrivoTra/AppUninstallLinkName").Count > 0 ? doc.SelectNodes("BrivoTra/AppUninstallLinkName")[0].InnerText : StateService.CreateUninstallShortcutName;
                     if (doc.SelectNodes("BrivoTra/GameProcessName").Count > 0)
                     {
-                        // Only the first GameProcessName is added, and a second call to Init adds
-                        // it again.
-                        StateService.ProcessNames.Add(doc.SelectNodes("BrivoTra/GameProcessName")[0].InnerText);
+                        // Only the first GameProcessName is added, once however often Init runs.
+                        if (!StateService.ProcessNames.Contains(doc.SelectNodes("BrivoTra/GameProcessName")[0].InnerText))
+                            StateService.ProcessNames.Add(doc.SelectNodes("BrivoTra/GameProcessName")[0].InnerText);
                     }
                 }
 
