@@ -14,7 +14,7 @@ namespace BrivoTra.Controls
             "Text",
             typeof(string),
             typeof(DialogButton),
-            new PropertyMetadata(string.Empty)
+            new PropertyMetadata(string.Empty, (d, e) => ((DialogButton)d).Button.Text = (string)e.NewValue)
         );
 
         public string TextContent
@@ -35,8 +35,7 @@ namespace BrivoTra.Controls
         }
 
         /// <summary>
-        /// The text is copied only once, on Loaded, so later changes to TextContent do not reach
-        /// the TextBlock.
+        /// The text is copied on Loaded, and again whenever TextContent changes.
         /// </summary>
         private void DialogButton_Loaded(object sender, RoutedEventArgs e)
         {
