@@ -70,11 +70,10 @@ namespace BrivoTra.Classes
                     throw new Exception("Index-File " + fname + " is corrupt");
                 if (_version != _folderVersion)
                     throw new Exception("Index-File " + fname + " have unsupported version " + _version.ToString());
-                int unkwnw1 = br.ReadInt32();
-                int res00 = br.ReadInt32();
-                char[] unkwnw3 = new char[139];
-                unkwnw3 = br.ReadChars(139);
-                int unkwnw4 = br.ReadInt32();
+                int unknown1 = br.ReadInt32();
+                int unknown2 = br.ReadInt32();
+                char[] unknown3 = br.ReadChars(139);
+                int unknown4 = br.ReadInt32();
                 int count = br.ReadInt32();
                 _filecount = count;
                 if (fs.Length < 18)
@@ -117,15 +116,15 @@ namespace BrivoTra.Classes
             }
         }
                 
-        public void ExtractArchive(XO_ContainerBox part)
+        public void ExtractArchive(XO_ContainerBox box)
         {
             // A single-part container whose prefix has a dot is a plain file. It is moved into its
             // nPath subfolder rather than extracted.
-            if (part._Count == 1 && part._Prefix.Contains("."))
+            if (box._Count == 1 && box._Prefix.Contains("."))
             {
                 foreach (XO_ContainerPart prt in ResourceService.ClientContainerParts)
                 {
-                    if (prt.Filename == part._Prefix)
+                    if (prt.Filename == box._Prefix)
                     {
                         if (!string.IsNullOrEmpty(prt.nPath))
                         {
@@ -165,7 +164,7 @@ namespace BrivoTra.Classes
             {
                 foreach (XO_ContainerPart prt in ResourceService.ClientContainerParts)
                 {
-                    if (prt.Prefix == part._Prefix)
+                    if (prt.Prefix == box._Prefix)
                     {
                         // This walks the whole index from the root. prt.Filename is used only as
                         // the key for error reporting.
@@ -199,7 +198,7 @@ namespace BrivoTra.Classes
                 // The box can't complete, so the download is reported as damaged and the
                 // downloader quits.
                 Tracking.writeErrorLog(e.Message);
-                TrackingService.Exception(e, "extractArchive", "critical", part._Prefix);
+                TrackingService.Exception(e, "extractArchive", "critical", box._Prefix);
                 DownloadService.ShowCustomError(ResourceService.GetString("CorruptDownload"));
             }
         }
@@ -268,7 +267,6 @@ namespace BrivoTra.Classes
             FileStream gafs = null;
             try
             {
-                int rsize = file.CompressedSize;
                 // Data files are numbered from 01 because 00 is the index: volume 0 reads "_01",
                 // volume 9 reads "_10".
                 int fileId = file.VolumeIndex + 1;
@@ -295,12 +293,11 @@ namespace BrivoTra.Classes
                 if (gafs.CanSeek)
                     gafs.Position = file.Offset;
                 // Every entry's data starts with the 4-byte file magic.
-                byte[] magic = new byte[0x4];
-                ReadExact(ref gafs, ref magic, 0x4);
+                byte[] magic = new byte[_fileMagic.Length];
+                ReadExact(ref gafs, ref magic, _fileMagic.Length);
                 for (int i = 0; i < _fileMagic.Length; i++)
                     if (magic[i] != _fileMagic[i])
                         throw new Exception(); //Data Error!
-                byte[] buf2 = new byte[512];
                 if (file.StoreInfo == StoreInfo.COMPRESSED)
                 {
                     byte[] cdata = new byte[file.CompressedSize];
@@ -314,7 +311,7 @@ namespace BrivoTra.Classes
                 }
                 else
                 {
-                    CopyStream(gafs, fs, rsize);
+                    CopyStream(gafs, fs, file.CompressedSize);
                     fs.Flush();
                 }
             }
