@@ -66,8 +66,8 @@ namespace BrivoTra.Classes
                     {
                         // A local file longer than the remote one is discarded. Its bytes are
                         // taken back out of both totals so progress is not counted twice.
-                        StateService.DownloadedBytes -= (long)this.ContainerPart.LocalContentLength;
-                        StateService.AlreadyDownloadedBytes -= (long)this.ContainerPart.LocalContentLength;
+                        StateService.DownloadedBytes -= this.ContainerPart.LocalContentLength;
+                        StateService.AlreadyDownloadedBytes -= this.ContainerPart.LocalContentLength;
                         File.Delete(this.ContainerPart.LocalPath);
                         this.ContainerPart.LocalContentLength = 0;
                         Thread.Sleep(10);
@@ -97,40 +97,40 @@ namespace BrivoTra.Classes
                     Stream responseStream = webResponse.GetResponseStream();
                     // Bytes still expected from this response; decremented per read and used for
                     // the time estimate.
-                    long fullContent = webResponse.ContentLength;
-                    int readen = 0;
+                    long remainingContent = webResponse.ContentLength;
+                    int read = 0;
                     DateTime startTime = DateTime.Now;
-                    var startContent = 0;
+                    var receivedContent = 0;
 
 
                     while (this.ContainerPart.LocalContentLength < this.ContainerPart.RemoteContentLength && this.Active)
                     {
-                        readen = responseStream.Read(this._Buffer, 0, this._Buffer.Length);
-                        if (readen > 0)
+                        read = responseStream.Read(this._Buffer, 0, this._Buffer.Length);
+                        if (read > 0)
                         {
-                            fileStream.Write(this._Buffer, 0, readen);
+                            fileStream.Write(this._Buffer, 0, read);
                             fileStream.Flush();
 
-                            this.ContainerPart.LocalContentLength += readen;
+                            this.ContainerPart.LocalContentLength += read;
 
-                            startContent += readen;
+                            receivedContent += read;
 
-                            fullContent = fullContent - readen;
+                            remainingContent = remainingContent - read;
 
                             TimeSpan span = DateTime.Now - startTime;
 
                             // The estimate is the bytes left divided by the average rate since
                             // this connection opened. For example, 2,000,000 bytes in 4 s is
                             // 500,000 B/s, so 10,000,000 bytes left gives 20 s.
-                            TimeSpan estimated = TimeSpan.FromSeconds(fullContent / ((double)startContent / span.TotalSeconds));
+                            TimeSpan estimated = TimeSpan.FromSeconds(remainingContent / (receivedContent / span.TotalSeconds));
 
                             // Average rate in MiB/s: 500,000 B/s / 1024 / 1024 ≈ 0.48.
-                            var downloadSpeed = (double)(((double)startContent / span.TotalSeconds) / 1024) / 1024;
+                            var downloadSpeed = (receivedContent / span.TotalSeconds) / 1024 / 1024;
 
                             if (this.OnProgress != null)
                             {
                                 // The byte argument is this chunk's size, not a running total.
-                                this.OnProgress(this.ContainerPart, readen, UtilService.CalculatePercent(this.ContainerPart.LocalContentLength, this.ContainerPart.RemoteContentLength), estimated, downloadSpeed);
+                                this.OnProgress(this.ContainerPart, read, UtilService.CalculatePercent(this.ContainerPart.LocalContentLength, this.ContainerPart.RemoteContentLength), estimated, downloadSpeed);
                             }
                         }
                         else
