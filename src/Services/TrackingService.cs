@@ -16,9 +16,9 @@ namespace BrivoTra.Services
 
         static List<int> InstallPercentFinished = new List<int>();
 
-        static List<int> tmp = new List<int>();
+        static List<int> DownloadPercentSent = new List<int>();
 
-        static List<int> tmp2 = new List<int>();
+        static List<int> InstallPercentSent = new List<int>();
 
         internal static void DownloadProgress(int percent, double dlspeed, string ContainerPath)
         {
@@ -29,9 +29,9 @@ namespace BrivoTra.Services
             }
 
 
-            if (DownloadPercentFinished.Contains(percent) && !tmp.Contains(percent))
+            if (DownloadPercentFinished.Contains(percent) && !DownloadPercentSent.Contains(percent))
             {
-                tmp.Add(percent);
+                DownloadPercentSent.Add(percent);
                 DownloadPercentFinished.Add(percent);
                 TrackingCall call = TrackingCall.Create("DownloadProgress");
                 call.AddCustomValue("dpercent", percent);
@@ -45,15 +45,15 @@ namespace BrivoTra.Services
 
         internal static void ExtractProgress(int filecount, int filesize)
         {
-            int tmpx = UtilService.GetNextInstallProgress(filecount);
-            if (!InstallPercentFinished.Contains(tmpx))
+            int nextProgress = UtilService.GetNextInstallProgress(filecount);
+            if (!InstallPercentFinished.Contains(nextProgress))
             {
-                InstallPercentFinished.Add(tmpx);
+                InstallPercentFinished.Add(nextProgress);
             }
 
-            if (InstallPercentFinished.Contains(filecount) && !tmp2.Contains(filecount))
+            if (InstallPercentFinished.Contains(filecount) && !InstallPercentSent.Contains(filecount))
             {
-                tmp2.Add(filecount);
+                InstallPercentSent.Add(filecount);
                 InstallPercentFinished.Add(filecount);
                 TrackingCall call = TrackingCall.Create("ExtractProgress");
                 call.AddCustomValue("fcdone", filecount);
@@ -242,16 +242,14 @@ namespace BrivoTra.Services
         internal static void Exception(Exception ex, string sErrType = "", string sErrLevel = "", string sMoreInfo = "")
         {
             if (!StateService.TrackingEnabled) return;
-            string exMessage = ex.Message;
-            string exStackTrace = ex.StackTrace;
-            int exLineNumer = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
+            int exLineNumber = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
 
             TrackingCall call = TrackingCall.Create("DownloaderExecutableException");
             call.AddCustomValue("type", sErrType);
             call.AddCustomValue("level", sErrLevel);
-            call.AddCustomValue("exception", exMessage);
-            call.AddCustomValue("stacktrace", exStackTrace);
-            call.AddCustomValue("line", exLineNumer);
+            call.AddCustomValue("exception", ex.Message);
+            call.AddCustomValue("stacktrace", ex.StackTrace);
+            call.AddCustomValue("line", exLineNumber);
             call.AddCustomValue("accid", StateService.AccountId);
             call.AddCustomValue("gameaccid", StateService.GameAccountId);
             call.AddCustomValue("more", sMoreInfo);
