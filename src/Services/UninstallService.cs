@@ -30,11 +30,10 @@ namespace BrivoTra.Services
                 try
                 {
                     Assembly thisAssembly = mainWindow.GetType().Assembly;
-                    Version thisAssemblyVersion = thisAssembly.GetName().Version;
 
                     // Target for a copy of this running assembly inside the install folder, which
                     // is what the uninstall entry points at.
-                    string localInstallPath = Path.Combine(StateService.LocalInstallPath, System.IO.Path.GetFileName(thisAssembly.CodeBase.ToString()));
+                    string localAssemblyPath = Path.Combine(StateService.LocalInstallPath, System.IO.Path.GetFileName(thisAssembly.CodeBase));
 
                     string uninstallerIcon = StateService.AppDisplayIcon;
                     // An empty configured icon falls back to the game's shortcut target.
@@ -61,11 +60,11 @@ namespace BrivoTra.Services
                     };
                     RegistryService.SetKeyValues(RegistryService.UninstallRootKey, sCollection);
 
-                    string f = thisAssembly.CodeBase.Substring(8).Replace("/", "\\");
+                    string assemblyPath = thisAssembly.CodeBase.Substring(8).Replace("/", "\\");
                     // An existing copy is kept, so reinstalling over it does not throw.
-                    if (!System.IO.File.Exists(localInstallPath))
+                    if (!System.IO.File.Exists(localAssemblyPath))
                     {
-                        System.IO.File.Copy(f, localInstallPath);
+                        System.IO.File.Copy(assemblyPath, localAssemblyPath);
                     }
 
                 }
