@@ -14,7 +14,7 @@ using System.Diagnostics;
 namespace BrivoTra
 {
     /// <summary>
-    /// SpashWindow.xaml 的交互邏輯
+    /// Interaction logic for SplashWindow.xaml
     /// </summary>
     public partial class SpashWindow : Window
     {
@@ -55,9 +55,8 @@ namespace BrivoTra
             {
                 StateService.CanResume = true;
             }
-            string url = "";
             // XMLURL is a format string whose {0} takes the game key.
-            url = string.Format(StateService.XMLURL, StateService.GameKey);
+            string url = string.Format(StateService.XMLURL, StateService.GameKey);
 
             try
             {
@@ -152,7 +151,6 @@ namespace BrivoTra
                         var resp = ex.Response as HttpWebResponse;
                         if (resp != null)
                         {
-                            var status = resp.StatusCode;
                             resp.Close();
                         }
                     }
@@ -174,10 +172,10 @@ namespace BrivoTra
         public String ConvertUTF8ToWin1252(string source)
         {
             Encoding utf8 = new UTF8Encoding();
-            Encoding win1250 = Encoding.GetEncoding(1252);
-            byte[] utf8Bytes = new UTF8Encoding().GetBytes(source);
-            byte[] win1250Bytes = Encoding.Convert(utf8, win1250, utf8Bytes);
-            return win1250.GetString(win1250Bytes);
+            Encoding win1252 = Encoding.GetEncoding(1252);
+            byte[] utf8Bytes = utf8.GetBytes(source);
+            byte[] win1252Bytes = Encoding.Convert(utf8, win1252, utf8Bytes);
+            return win1252.GetString(win1252Bytes);
         }
     }
 
