@@ -31,7 +31,6 @@ namespace BrivoTra.Services
             try
             {
                 XmlDocument doc = new XmlDocument();
-                var tc = new ThicknessConverter();
                 doc.LoadXml(xml);
                 // Tracking is read before anything else because ReplaceCustomValues, used further
                 // down, looks up StateService.TrackingCustomValues.
@@ -167,35 +166,35 @@ namespace BrivoTra.Services
                     }
 
                     // Create the parts
-                    var cPartML = cPart.InnerText;
-                    var cPartNameML = cPart.Attributes["containername"].Value;
-                    var numFilesML = int.Parse(cPart.Attributes["numFiles"].Value);
+                    var baseUrl = cPart.InnerText;
+                    var containerName = cPart.Attributes["containername"].Value;
+                    var numFiles = int.Parse(cPart.Attributes["numFiles"].Value);
                     // The mere presence of noextract switches the mode, whatever its value. The
                     // same applies to nocleanup.
-                    var extractML = cPart.Attributes["noextract"] == null;
+                    var extract = cPart.Attributes["noextract"] == null;
                     var relPath = cPart.Attributes["path"] == null ? "" : cPart.Attributes["path"].Value;
                     var noCleanup = cPart.Attributes["nocleanup"] != null;
                     // A numFiles of zero adds no parts but still adds an empty box.
-                    for (var i = 0; i < numFilesML; i++)
+                    for (var i = 0; i < numFiles; i++)
                     {
-                        if (extractML)
+                        if (extract)
                         {
                             // The index is padded to two digits, for example container "data" with
                             // inner text "base/" and i=3 gives "base/data_03.ga", and i=12 gives
                             // "base/data_12.ga".
-                            ResourceService.AddContainerPart(cPartML + cPartNameML + "_" + (i <= 9 ? "0" + i : i.ToString()) + ".ga", i.ToString(), cPartNameML, "", noCleanup);
+                            ResourceService.AddContainerPart(baseUrl + containerName + "_" + (i <= 9 ? "0" + i : i.ToString()) + ".ga", i.ToString(), containerName, "", noCleanup);
                         }
                         else
                         {
                             // In noextract mode every iteration passes the same file path and only
                             // the index string changes. The path attribute applies only here, and
                             // nocleanup is ignored.
-                            ResourceService.AddContainerPart(cPartML + cPartNameML, i.ToString(), cPartNameML, relPath, false);
+                            ResourceService.AddContainerPart(baseUrl + containerName, i.ToString(), containerName, relPath, false);
                         }
                     }
 
                     // Finally add a new Box
-                    ResourceService.AddContainerBox(cPartNameML, numFilesML);
+                    ResourceService.AddContainerBox(containerName, numFiles);
                 }
 
                 //Add Prerequisites
@@ -214,12 +213,10 @@ namespace BrivoTra.Services
 
                 //default layout settings
                 int defaultTopMargin = 400, defaultSecondTopMargin = 140, defaultWidth = 340;
-                // The name swap is deliberate in effect: defaultFontColor is passed as the
-                // background colour and defaultBackground as the font colour in the blocks below.
-                string defaultFontColor = "Transparent";
+                string defaultBackColor = "Transparent";
                 float defaultOpacity = 1;
 
-                var defaultBackground = "White";
+                var defaultFontColor = "White";
                 if (doc.SelectSingleNode("BrivoTra/DefaultDesign") != null)
                 {
                     StateService.DefaultDesign = doc.SelectNodes("BrivoTra/DefaultDesign")[0].InnerText;
@@ -229,7 +226,7 @@ namespace BrivoTra.Services
                 // keeps its prior value from StateService.
                 if (StateService.DefaultDesign.Equals("Dark"))
                 {
-                    defaultBackground = "Black";
+                    defaultFontColor = "Black";
                 }
 
                 // Required integer, or the load fails.
@@ -318,8 +315,8 @@ namespace BrivoTra.Services
                         UtilService.ConvertToThickness(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["margin"] != null ? pathSelectorInfo.Attributes["margin"].Value : defaultTopMargin + "," + defaultSecondTopMargin + ",0,0"),
                         int.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["width"] != null && IsNumeric(pathSelectorInfo.Attributes["width"].Value) ? pathSelectorInfo.Attributes["width"].Value : defaultWidth.ToString()),
                         int.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["height"] != null && IsNumeric(pathSelectorInfo.Attributes["height"].Value) ? pathSelectorInfo.Attributes["height"].Value : "100"),
-                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["fontcolor"] != null ? pathSelectorInfo.Attributes["fontcolor"].Value : defaultBackground,
-                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["background"] != null ? pathSelectorInfo.Attributes["background"].Value : defaultFontColor,
+                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["fontcolor"] != null ? pathSelectorInfo.Attributes["fontcolor"].Value : defaultFontColor,
+                        pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["background"] != null ? pathSelectorInfo.Attributes["background"].Value : defaultBackColor,
                         float.Parse(pathSelectorInfo.Attributes != null && pathSelectorInfo.Attributes["opacity"] != null ? pathSelectorInfo.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         bool.Parse(pathSelectorInfo.Attributes["showWhereText"] != null ? pathSelectorInfo.Attributes["showWhereText"].Value : "true")
                     );
@@ -330,9 +327,9 @@ namespace BrivoTra.Services
                     // Transparent background, opacity 1 and font White, or Black under the Dark
                     // design.
                     StateService.PathSelectorInfo = new ControlInfos(new Thickness(defaultTopMargin, defaultSecondTopMargin, 0, 0), defaultWidth, 100, "White", "Transparent", 0, true);
-                    StateService.PathSelectorInfo.BackColor = defaultFontColor;
+                    StateService.PathSelectorInfo.BackColor = defaultBackColor;
                     StateService.PathSelectorInfo.BackOpacity = defaultOpacity;
-                    StateService.PathSelectorInfo.FontColor = defaultBackground;
+                    StateService.PathSelectorInfo.FontColor = defaultFontColor;
                 }
 
                 var systemInformation = doc.SelectSingleNode("BrivoTra/SystemInformation");
@@ -345,8 +342,8 @@ namespace BrivoTra.Services
                         UtilService.ConvertToThickness(systemInformation.Attributes != null && systemInformation.Attributes["margin"] != null ? systemInformation.Attributes["margin"].Value : defaultTopMargin + "," + (sIMTop) + ",0,0"),
                         int.Parse(systemInformation.Attributes != null && systemInformation.Attributes["width"] != null && IsNumeric(systemInformation.Attributes["width"].Value) ? systemInformation.Attributes["width"].Value : "220"),
                         int.Parse(systemInformation.Attributes != null && systemInformation.Attributes["height"] != null && IsNumeric(systemInformation.Attributes["height"].Value) ? systemInformation.Attributes["height"].Value : "75"),
-                        systemInformation.Attributes != null && systemInformation.Attributes["fontcolor"] != null ? systemInformation.Attributes["fontcolor"].Value : defaultBackground,
-                        systemInformation.Attributes != null && systemInformation.Attributes["background"] != null ? systemInformation.Attributes["background"].Value : defaultFontColor,
+                        systemInformation.Attributes != null && systemInformation.Attributes["fontcolor"] != null ? systemInformation.Attributes["fontcolor"].Value : defaultFontColor,
+                        systemInformation.Attributes != null && systemInformation.Attributes["background"] != null ? systemInformation.Attributes["background"].Value : defaultBackColor,
                         float.Parse(systemInformation.Attributes != null && systemInformation.Attributes["opacity"] != null ? systemInformation.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         bool.Parse(systemInformation.Attributes["showWhereText"] != null ? systemInformation.Attributes["showWhereText"].Value : "false")
                     );
@@ -357,9 +354,9 @@ namespace BrivoTra.Services
                     // margin and height.
                     var sIMTop = (int)StateService.PathSelectorInfo.Margin.Top + (StateService.PathSelectorInfo.Height) - 20;
                     StateService.SystemInformation = new ControlInfos(new Thickness(defaultTopMargin, sIMTop, 0, 0), 220, 75, "White", "Transparent", 0, true);
-                    StateService.SystemInformation.BackColor = defaultFontColor;
+                    StateService.SystemInformation.BackColor = defaultBackColor;
                     StateService.SystemInformation.BackOpacity = defaultOpacity;
-                    StateService.SystemInformation.FontColor = defaultBackground;
+                    StateService.SystemInformation.FontColor = defaultFontColor;
                 }
 
                 var imageSlider = doc.SelectSingleNode("BrivoTra/ImageSliderInfo");
@@ -369,8 +366,8 @@ namespace BrivoTra.Services
                         UtilService.ConvertToThickness(imageSlider.Attributes != null && imageSlider.Attributes["margin"] != null ? imageSlider.Attributes["margin"].Value : (defaultTopMargin - 30) + "," + (defaultSecondTopMargin - 20) + ",0,0"),
                         int.Parse(imageSlider.Attributes != null && imageSlider.Attributes["width"] != null && IsNumeric(imageSlider.Attributes["width"].Value) ? imageSlider.Attributes["width"].Value : "381"),
                         int.Parse(imageSlider.Attributes != null && imageSlider.Attributes["height"] != null && IsNumeric(imageSlider.Attributes["height"].Value) ? imageSlider.Attributes["height"].Value : "213"),
-                        imageSlider.Attributes != null && imageSlider.Attributes["fontcolor"] != null ? imageSlider.Attributes["fontcolor"].Value : defaultBackground,
-                        imageSlider.Attributes != null && imageSlider.Attributes["background"] != null ? imageSlider.Attributes["background"].Value : defaultFontColor,
+                        imageSlider.Attributes != null && imageSlider.Attributes["fontcolor"] != null ? imageSlider.Attributes["fontcolor"].Value : defaultFontColor,
+                        imageSlider.Attributes != null && imageSlider.Attributes["background"] != null ? imageSlider.Attributes["background"].Value : defaultBackColor,
                         float.Parse(imageSlider.Attributes != null && imageSlider.Attributes["opacity"] != null ? imageSlider.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         true
                     );
@@ -378,25 +375,25 @@ namespace BrivoTra.Services
                 else
                 {
                     StateService.ImageSliderInfo = new ControlInfos(new Thickness(defaultTopMargin - 30, defaultSecondTopMargin - 20, 0, 0), 381, 213, "White", "Transparent", 0, true);
-                    StateService.ImageSliderInfo.BackColor = defaultFontColor;
+                    StateService.ImageSliderInfo.BackColor = defaultBackColor;
                     StateService.ImageSliderInfo.BackOpacity = defaultOpacity;
-                    StateService.ImageSliderInfo.FontColor = defaultBackground;
+                    StateService.ImageSliderInfo.FontColor = defaultFontColor;
                 }
 
-                var generalSetup = doc.SelectSingleNode("BrivoTra/GameSetup");
-                if (generalSetup != null)
+                var gameSetup = doc.SelectSingleNode("BrivoTra/GameSetup");
+                if (gameSetup != null)
                 {
                     // Stacked below both blocks with a 10-unit gap. With the defaults this is 140
                     // + 100 + 75 + 10 = 325.
                     int gsMTop = (int)StateService.PathSelectorInfo.Margin.Top + (StateService.PathSelectorInfo.Height) +
                                  (StateService.SystemInformation.Height) + 10;
                     StateService.GameSetupGridInfo = new ControlInfos(
-                        UtilService.ConvertToThickness(generalSetup.Attributes != null && generalSetup.Attributes["margin"] != null ? generalSetup.Attributes["margin"].Value : defaultTopMargin + "," + (gsMTop) + ",0,0"),
-                        int.Parse(generalSetup.Attributes != null && generalSetup.Attributes["width"] != null && IsNumeric(generalSetup.Attributes["width"].Value) ? generalSetup.Attributes["width"].Value : defaultWidth.ToString()),
-                        int.Parse(generalSetup.Attributes != null && generalSetup.Attributes["height"] != null && IsNumeric(generalSetup.Attributes["height"].Value) ? generalSetup.Attributes["height"].Value : "100" + ""),
-                        generalSetup.Attributes != null && generalSetup.Attributes["fontcolor"] != null ? generalSetup.Attributes["fontcolor"].Value : defaultBackground,
-                        generalSetup.Attributes != null && generalSetup.Attributes["background"] != null ? generalSetup.Attributes["background"].Value : defaultFontColor,
-                        float.Parse(generalSetup.Attributes != null && generalSetup.Attributes["opacity"] != null ? generalSetup.Attributes["opacity"].Value : defaultOpacity + "", CultureInfo.InvariantCulture),
+                        UtilService.ConvertToThickness(gameSetup.Attributes != null && gameSetup.Attributes["margin"] != null ? gameSetup.Attributes["margin"].Value : defaultTopMargin + "," + (gsMTop) + ",0,0"),
+                        int.Parse(gameSetup.Attributes != null && gameSetup.Attributes["width"] != null && IsNumeric(gameSetup.Attributes["width"].Value) ? gameSetup.Attributes["width"].Value : defaultWidth.ToString()),
+                        int.Parse(gameSetup.Attributes != null && gameSetup.Attributes["height"] != null && IsNumeric(gameSetup.Attributes["height"].Value) ? gameSetup.Attributes["height"].Value : "100"),
+                        gameSetup.Attributes != null && gameSetup.Attributes["fontcolor"] != null ? gameSetup.Attributes["fontcolor"].Value : defaultFontColor,
+                        gameSetup.Attributes != null && gameSetup.Attributes["background"] != null ? gameSetup.Attributes["background"].Value : defaultBackColor,
+                        float.Parse(gameSetup.Attributes != null && gameSetup.Attributes["opacity"] != null ? gameSetup.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         true
                     );
                 }
@@ -404,9 +401,9 @@ namespace BrivoTra.Services
                 {
                     var gsMTop = (int)StateService.PathSelectorInfo.Margin.Top + (StateService.PathSelectorInfo.Height) + (StateService.SystemInformation.Height) + 10;
                     StateService.GameSetupGridInfo = new ControlInfos(new Thickness(defaultTopMargin, gsMTop, 0, 0), 340, 100, "White", "Transparent", 0, true);
-                    StateService.GameSetupGridInfo.BackColor = defaultFontColor;
+                    StateService.GameSetupGridInfo.BackColor = defaultBackColor;
                     StateService.GameSetupGridInfo.BackOpacity = defaultOpacity;
-                    StateService.GameSetupGridInfo.FontColor = defaultBackground;
+                    StateService.GameSetupGridInfo.FontColor = defaultFontColor;
                 }
 
                 // The element name is spelled "BrangindAndVersion", and config files must use this
@@ -418,8 +415,8 @@ namespace BrivoTra.Services
                         UtilService.ConvertToThickness(brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["margin"] != null ? brandingAndVersion.Attributes["margin"].Value : "0,0,0,0"),
                         int.Parse(brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["width"] != null && IsNumeric(brandingAndVersion.Attributes["width"].Value) ? brandingAndVersion.Attributes["width"].Value : "0"),
                         int.Parse(brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["height"] != null && IsNumeric(brandingAndVersion.Attributes["height"].Value) ? brandingAndVersion.Attributes["height"].Value : "0"),
-                        brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["fontcolor"] != null ? brandingAndVersion.Attributes["fontcolor"].Value : defaultBackground,
-                        brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["background"] != null ? brandingAndVersion.Attributes["background"].Value : defaultFontColor,
+                        brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["fontcolor"] != null ? brandingAndVersion.Attributes["fontcolor"].Value : defaultFontColor,
+                        brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["background"] != null ? brandingAndVersion.Attributes["background"].Value : defaultBackColor,
                         float.Parse(brandingAndVersion.Attributes != null && brandingAndVersion.Attributes["opacity"] != null ? brandingAndVersion.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         true
                     );
@@ -427,9 +424,9 @@ namespace BrivoTra.Services
                 else
                 {
                     StateService.BrangindAndVersionInfo = new ControlInfos(new Thickness(0, 0, 0, 0), 0, 0, "White", "Transparent", 0, true);
-                    StateService.BrangindAndVersionInfo.BackColor = defaultFontColor;
+                    StateService.BrangindAndVersionInfo.BackColor = defaultBackColor;
                     StateService.BrangindAndVersionInfo.BackOpacity = defaultOpacity;
-                    StateService.BrangindAndVersionInfo.FontColor = defaultBackground;
+                    StateService.BrangindAndVersionInfo.FontColor = defaultFontColor;
                 }
 
                 // AbortButtonInfo, NextButtonInfo, PauseButtonInfo, ResumeButtonInfo and
@@ -470,8 +467,8 @@ namespace BrivoTra.Services
                         UtilService.ConvertToThickness(progressGridInfo.Attributes != null && progressGridInfo.Attributes["margin"] != null ? progressGridInfo.Attributes["margin"].Value : "0,0,0,0"),
                         int.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["width"] != null && IsNumeric(progressGridInfo.Attributes["width"].Value) ? progressGridInfo.Attributes["width"].Value : "0"),
                         int.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["height"] != null && IsNumeric(progressGridInfo.Attributes["height"].Value) ? progressGridInfo.Attributes["height"].Value : "0"),
-                        progressGridInfo.Attributes != null && progressGridInfo.Attributes["fontcolor"] != null ? progressGridInfo.Attributes["fontcolor"].Value : defaultBackground,
-                        progressGridInfo.Attributes != null && progressGridInfo.Attributes["background"] != null ? progressGridInfo.Attributes["background"].Value : defaultFontColor,
+                        progressGridInfo.Attributes != null && progressGridInfo.Attributes["fontcolor"] != null ? progressGridInfo.Attributes["fontcolor"].Value : defaultFontColor,
+                        progressGridInfo.Attributes != null && progressGridInfo.Attributes["background"] != null ? progressGridInfo.Attributes["background"].Value : defaultBackColor,
                         float.Parse(progressGridInfo.Attributes != null && progressGridInfo.Attributes["opacity"] != null ? progressGridInfo.Attributes["opacity"].Value : defaultOpacity.ToString(), CultureInfo.InvariantCulture),
                         true
                     );
@@ -480,9 +477,9 @@ namespace BrivoTra.Services
                 {
                     // The default progress grid is 516 by 70 at a zero margin.
                     StateService.ProgressGridInfo = new ControlInfos(new Thickness(0, 0, 0, 0), 516, 70, "White", "Transparent", 0, true);
-                    StateService.ProgressGridInfo.BackColor = defaultFontColor;
+                    StateService.ProgressGridInfo.BackColor = defaultBackColor;
                     StateService.ProgressGridInfo.BackOpacity = defaultOpacity;
-                    StateService.ProgressGridInfo.FontColor = defaultBackground;
+                    StateService.ProgressGridInfo.FontColor = defaultFontColor;
                 }
 
                 //pause info
@@ -567,7 +564,6 @@ namespace BrivoTra.Services
                     // and height are parsed without IsNumeric, so any non-integer value fails the
                     // load.
                     var iType = but.Attributes["key"] != null ? but.Attributes["key"].Value : "Key Not Set";
-                    var iMargin = UtilService.ConvertToThickness((but.Attributes["margin"] != null ? but.Attributes["margin"].Value : "0,0,0,0"));
                     var iImage = new ImageFile(
                         but.InnerText,
                         UtilService.ConvertToThickness((but.Attributes["margin"] != null ? but.Attributes["margin"].Value : "0,0,0,0")),
